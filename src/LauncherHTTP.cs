@@ -10,9 +10,14 @@ namespace ElveNo;
 /// </summary>
 internal static class LauncherHttp
 {
-    private const string TestServerIp = "203.0.113.10";
-    private const int TestServerPort = 3443;
-    private const string TestServerCertificateSha256 =
+    // The build's pinned server; LAUNCHER_SERVER_IP, LAUNCHER_SERVER_PORT and
+    // LAUNCHER_SERVER_CERT_SHA256 point the pin elsewhere, read at each use.
+    private static string TestServerIp =>
+        Environment.GetEnvironmentVariable("LAUNCHER_SERVER_IP") ?? "203.0.113.10";
+    private static int TestServerPort =>
+        Environment.GetEnvironmentVariable("LAUNCHER_SERVER_PORT") is { } port ? int.Parse(port) : 3443;
+    private static string TestServerCertificateSha256 =>
+        Environment.GetEnvironmentVariable("LAUNCHER_SERVER_CERT_SHA256") ??
         "EDC6AB3E9BD3C390DB6D23ADF9BB8E8D53CCC9207F7C5FDB2C61B40E6B8E3527";
 
     public static HttpClient Create(Uri endpoint, TimeSpan timeout)

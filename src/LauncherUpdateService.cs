@@ -9,7 +9,8 @@ namespace ElveNo;
 
 public static class LauncherUpdateService
 {
-    private const string PublicKey = """
+    // LAUNCHER_UPDATE_PUBLIC_KEY (PEM text), read at each use, replaces the build's key.
+    private static string PublicKey => Environment.GetEnvironmentVariable("LAUNCHER_UPDATE_PUBLIC_KEY") ?? """
         -----BEGIN PUBLIC KEY-----
         MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEwZtszksLMyqB1w+YU6Ug0YOApRi5
         3cCQZKoJJZs689YrRo6C1MRehYcnv8faMfUKzNK7tPEF4+zx0+MYSyb0Og==

@@ -5,6 +5,14 @@ namespace ElveNo;
 /// <summary>Résultat d’une vérification d’update.</summary>
 public sealed record UpdateResult(UpdateState State);
 
+/// <summary>Issue d’une mise à jour : rien à faire, ou fichiers préparés et installation lancée
+/// (le launcher doit alors se fermer).</summary>
+public enum UpdateState
+{
+    UpToDate,
+    ApplyStarted
+}
+
 /// <summary>Une ligne de progression remontée à l’UI.</summary>
 public sealed record UpdateProgress(
     int Percent,
