@@ -2,7 +2,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
+using System.Security;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 namespace ElveNo;
@@ -27,6 +29,203 @@ public static class LauncherUpdateService
     private static DateTimeOffset? _availabilityProbeLastModified;
     private static bool _availabilityProbeInitialized;
     private static bool _availabilityProbeHasUpdate;
+
+    /// <summary>
+    /// Availability probe: true when the signed manifest names another version or other files than
+    /// the install record of gameRoot. An unchanged Last-Modified for the same folder answers from
+    /// the last probe without reading the body.
+    /// </summary>
+    public static async Task<bool> IsUpdateAvailableAsync(string gameRoot)
+    {
+        await AvailabilityProbeGate.WaitAsync();
+        try
+        {
+            var manifestUri = await ResolveManifestUriAsync();
+            using var http = LauncherHttp.Create(manifestUri, TimeSpan.FromSeconds(15));
+            using var response = await http.GetAsync(manifestUri, HttpCompletionOption.ResponseHeadersRead);
+            response.EnsureSuccessStatusCode();
+            var lastModified = response.Content.Headers.LastModified;
+            if (_availabilityProbeInitialized && lastModified is not null &&
+                _availabilityProbeRoot == gameRoot && _availabilityProbeLastModified == lastModified)
+            {
+                return _availabilityProbeHasUpdate;
+            }
+
+            var manifest = await ReadManifestAsync(response, manifestUri, CancellationToken.None);
+            _availabilityProbeHasUpdate = InstallRecordDiffers(await ReadInstallRecordAsync(gameRoot), manifest);
+            _availabilityProbeRoot = gameRoot;
+            _availabilityProbeLastModified = lastModified;
+            _availabilityProbeInitialized = true;
+            return _availabilityProbeHasUpdate;
+        }
+        finally
+        {
+            AvailabilityProbeGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Fetches the files of the signed manifest that gameRoot or the launcher's folder lack into a
+    /// staging folder, then starts the apply helper. On ApplyStarted the launcher must close.
+    /// </summary>
+    public static async Task<UpdateResult> CheckForUpdatesAsync(string gameRoot,
+        IProgress<UpdateProgress> progress, CancellationToken cancellationToken = default)
+    {
+        var manifestUri = await ResolveManifestUriAsync();
+        using var http = LauncherHttp.Create(manifestUri, TimeSpan.FromSeconds(30));
+        UpdateManifest manifest;
+        using (var response = await http.GetAsync(manifestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+        {
+            response.EnsureSuccessStatusCode();
+            manifest = await ReadManifestAsync(response, manifestUri, cancellationToken);
+        }
+
+        var launcherRoot = AppContext.BaseDirectory;
+        var items = new List<DownloadItem>();
+        foreach (var file in manifest.Files)
+        {
+            if (!await IsValidFileAsync(SafeCombine(gameRoot, file.Path), file)) items.Add(new DownloadItem(file, false));
+        }
+        foreach (var file in manifest.LauncherFiles)
+        {
+            if (!await IsValidFileAsync(SafeCombine(launcherRoot, file.Path), file)) items.Add(new DownloadItem(file, true));
+        }
+        var installed = await ReadInstallRecordAsync(gameRoot);
+        var listed = manifest.Files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var deletes = (installed?.Files ?? new()).Select(file => file.Path).Where(path => !listed.Contains(path)).ToList();
+        // A delete read from the install record must stay inside gameRoot too.
+        deletes.ForEach(path => SafeCombine(gameRoot, path));
+
+        var stagingRoot = Path.Combine(gameRoot, ".evderix-update-staging");
+        if (items.Count == 0 && deletes.Count == 0)
+        {
+            if (InstallRecordDiffers(installed, manifest))
+            {
+                await File.WriteAllTextAsync(Path.Combine(gameRoot, ".evderix-installed.json"),
+                    JsonSerializer.Serialize(manifest, JsonOptions), cancellationToken);
+            }
+            TryDeleteStagingRoot(stagingRoot);
+            return new UpdateResult(UpdateState.UpToDate);
+        }
+
+        SetHidden(stagingRoot);
+        var stage = FindReusableStage(stagingRoot) ?? Path.Combine(stagingRoot, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(stage, "files"));
+        var watch = Stopwatch.StartNew();
+        long received = 0, rateBytes = 0, rateSpeed = 0;
+        double rateSeconds = 0;
+        var uiAt = TimeSpan.Zero;
+        var uiFile = "";
+        var total = items.Sum(item => item.File.Size);
+        var buffer = new byte[128 * 1024];
+        for (var index = 0; index < items.Count; index++)
+        {
+            var file = items[index].File;
+            var target = SafeCombine(Path.Combine(stage, items[index].IsLauncher ? "launcher" : "files"), file.Path);
+            if (!await IsValidFileAsync(target, file))
+            {
+                ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
+                    watch, ref uiAt, ref uiFile, index, items.Count, 0, file.Size, true, "Téléchargement de " + file.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                using var response = await http.GetAsync(new Uri(manifestUri, file.Url),
+                    HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                response.EnsureSuccessStatusCode();
+                await using (var input = await response.Content.ReadAsStreamAsync(cancellationToken))
+                await using (var output = File.Create(target))
+                {
+                    long fileBytes = 0;
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
+                    {
+                        await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                        fileBytes += read;
+                        received += read;
+                        ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
+                            watch, ref uiAt, ref uiFile, index, items.Count, fileBytes, file.Size, false, null);
+                    }
+                }
+                if (!await IsValidFileAsync(target, file))
+                {
+                    throw new InvalidDataException("Fichier téléchargé corrompu : " + file.Path);
+                }
+            }
+            else
+            {
+                received += file.Size;
+            }
+            ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
+                watch, ref uiAt, ref uiFile, index + 1, items.Count, file.Size, file.Size, true, "Fichier prêt : " + file.Path);
+        }
+
+        var plan = new ApplyPlan
+        {
+            ParentPid = Environment.ProcessId,
+            RestartLauncher = items.Any(item => item.IsLauncher),
+            Files = items.Where(item => !item.IsLauncher).Select(item => item.File.Path).ToList(),
+            LauncherFiles = items.Where(item => item.IsLauncher).Select(item => item.File.Path).ToList(),
+            Deletes = deletes
+        };
+        await File.WriteAllTextAsync(Path.Combine(stage, "plan.json"), JsonSerializer.Serialize(plan, JsonOptions), cancellationToken);
+        await File.WriteAllTextAsync(Path.Combine(stage, "manifest.json"), JsonSerializer.Serialize(manifest, JsonOptions), cancellationToken);
+        StartApplyHelper(gameRoot, launcherRoot, stage).Dispose();
+        return new UpdateResult(UpdateState.ApplyStarted);
+    }
+
+    /// <summary>
+    /// Same resolution and server check of manifestUrl as the other services.
+    /// </summary>
+    private static async Task<Uri> ResolveManifestUriAsync()
+    {
+        var configPath = Path.Combine(AppContext.BaseDirectory, "launcher-update.json");
+        if (!File.Exists(configPath))
+        {
+            throw new InvalidOperationException("Configuration du serveur absente.");
+        }
+        using var config = JsonDocument.Parse(await File.ReadAllBytesAsync(configPath));
+        var manifestText = config.RootElement.GetProperty("manifestUrl").GetString();
+        if (!Uri.TryCreate(manifestText, UriKind.Absolute, out var manifestUri) ||
+            !LauncherHttp.IsAllowedServer(manifestUri) ||
+            !string.IsNullOrEmpty(manifestUri.UserInfo))
+        {
+            throw new SecurityException("L’adresse du serveur de mise à jour n’est pas autorisée.");
+        }
+        return manifestUri;
+    }
+
+    /// <summary>
+    /// Reads the envelope, checks its ECDSA P-256 SHA-256 signature (IEEE P1363) over the UTF-8
+    /// payload with PublicKey, then parses and validates the manifest it carries.
+    /// </summary>
+    private static async Task<UpdateManifest> ReadManifestAsync(
+        HttpResponseMessage response, Uri manifestUri, CancellationToken cancellationToken)
+    {
+        var envelope = JsonSerializer.Deserialize<UpdateEnvelope>(
+            await response.Content.ReadAsByteArrayAsync(cancellationToken), JsonOptions)!;
+        using var key = ECDsa.Create();
+        key.ImportFromPem(PublicKey);
+        var signature = new byte[envelope.Signature.Length];
+        if (!Convert.TryFromBase64String(envelope.Signature, signature, out var length) ||
+            !key.VerifyData(Encoding.UTF8.GetBytes(envelope.Payload), signature.AsSpan(0, length), HashAlgorithmName.SHA256))
+        {
+            throw new SecurityException("Signature du manifeste invalide : mise à jour refusée.");
+        }
+        var manifest = JsonSerializer.Deserialize<UpdateManifest>(envelope.Payload, JsonOptions)!;
+        ValidateManifest(manifest, manifestUri);
+        return manifest;
+    }
+
+    private static async Task<UpdateManifest?> ReadInstallRecordAsync(string gameRoot)
+    {
+        var path = Path.Combine(gameRoot, ".evderix-installed.json");
+        return File.Exists(path)
+            ? JsonSerializer.Deserialize<UpdateManifest>(await File.ReadAllBytesAsync(path), JsonOptions)
+            : null;
+    }
+
+    private static bool InstallRecordDiffers(UpdateManifest? installed, UpdateManifest manifest) =>
+        installed is null || installed.Version != manifest.Version ||
+        ManifestFilesDiffer(installed.Files, manifest.Files) ||
+        ManifestFilesDiffer(installed.LauncherFiles, manifest.LauncherFiles);
 
     private static bool ManifestFilesDiffer(List<UpdateFile> installed, List<UpdateFile> current)
     {

@@ -4,6 +4,8 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 
 var here = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
@@ -35,6 +37,49 @@ app.MapGet("/api/public/patchnotes", async () => Results.Text(
     "{\"notes\":" + await File.ReadAllTextAsync(Path.Combine(data, "notes.json")) + "}", "application/json"));
 
 app.MapGet("/api/public/status", () => Results.Json(new { online = online.Count }));
+
+// The update: release/version.txt, the game files under release/game and, when present, the two
+// launcher files under release/launcher, signed with the test key update-key.pem.
+var release = Path.Combine(data, "release");
+object Entry(string folder, string path)
+{
+    var file = Path.Combine(release, folder, path);
+    return new
+    {
+        path,
+        sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))),
+        size = new FileInfo(file).Length,
+        url = $"files/{folder}/" + string.Join('/', path.Split('/').Select(Uri.EscapeDataString))
+    };
+}
+
+app.MapGet("/api/public/manifest", (HttpContext context) =>
+{
+    var game = Path.Combine(release, "game");
+    var payload = JsonSerializer.Serialize(new
+    {
+        version = File.ReadAllText(Path.Combine(release, "version.txt")).Trim(),
+        files = Directory.EnumerateFiles(game, "*", SearchOption.AllDirectories)
+            .Select(file => Entry("game", Path.GetRelativePath(game, file).Replace('\\', '/'))),
+        launcherFiles = new[] { "CartelLauncher.exe", "launcher-update.json" }
+            .Where(name => File.Exists(Path.Combine(release, "launcher", name)))
+            .Select(name => Entry("launcher", name))
+    });
+    using var key = ECDsa.Create();
+    key.ImportFromPem(File.ReadAllText(Path.Combine(here, "update-key.pem")));
+    // Folders count too, so removing a file also moves Last-Modified on.
+    var releaseFolder = new DirectoryInfo(release);
+    context.Response.GetTypedHeaders().LastModified = releaseFolder
+        .EnumerateFileSystemInfos("*", SearchOption.AllDirectories).Append(releaseFolder).Max(entry => entry.LastWriteTimeUtc);
+    return Results.Json(new
+    {
+        payload,
+        signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256))
+    });
+});
+
+app.MapGet("/api/public/files/{**path}", (string path) =>
+    File.Exists(Path.Combine(release, path)) ? Results.File(Path.Combine(release, path)) : Results.NotFound());
 
 app.Run();
 
