@@ -101,7 +101,7 @@ public static class LauncherUpdateService
         {
             if (InstallRecordDiffers(installed, manifest))
             {
-                await File.WriteAllTextAsync(Path.Combine(gameRoot, ".evderix-installed.json"),
+                await File.WriteAllTextAsync(InstallRecordPath(gameRoot),
                     JsonSerializer.Serialize(manifest, JsonOptions), cancellationToken);
             }
             TryDeleteStagingRoot(stagingRoot);
@@ -118,14 +118,16 @@ public static class LauncherUpdateService
         var uiFile = "";
         var total = items.Sum(item => item.File.Size);
         var buffer = new byte[128 * 1024];
+        void Report(UpdateFile file, int completed, long fileBytes, bool force, string? message) =>
+            ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
+                watch, ref uiAt, ref uiFile, completed, items.Count, fileBytes, file.Size, force, message);
         for (var index = 0; index < items.Count; index++)
         {
             var file = items[index].File;
             var target = SafeCombine(Path.Combine(stage, items[index].IsLauncher ? "launcher" : "files"), file.Path);
             if (!await IsValidFileAsync(target, file))
             {
-                ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
-                    watch, ref uiAt, ref uiFile, index, items.Count, 0, file.Size, true, "Téléchargement de " + file.Path);
+                Report(file, index, 0, true, "Téléchargement de " + file.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 using var response = await http.GetAsync(new Uri(manifestUri, file.Url),
                     HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -140,8 +142,7 @@ public static class LauncherUpdateService
                         await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                         fileBytes += read;
                         received += read;
-                        ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
-                            watch, ref uiAt, ref uiFile, index, items.Count, fileBytes, file.Size, false, null);
+                        Report(file, index, fileBytes, false, null);
                     }
                 }
                 if (!await IsValidFileAsync(target, file))
@@ -153,8 +154,7 @@ public static class LauncherUpdateService
             {
                 received += file.Size;
             }
-            ReportDownloadProgress(progress, file, received, total, ref rateBytes, ref rateSeconds, ref rateSpeed,
-                watch, ref uiAt, ref uiFile, index + 1, items.Count, file.Size, file.Size, true, "Fichier prêt : " + file.Path);
+            Report(file, index + 1, file.Size, true, "Fichier prêt : " + file.Path);
         }
 
         var plan = new ApplyPlan
@@ -216,11 +216,13 @@ public static class LauncherUpdateService
 
     private static async Task<UpdateManifest?> ReadInstallRecordAsync(string gameRoot)
     {
-        var path = Path.Combine(gameRoot, ".evderix-installed.json");
+        var path = InstallRecordPath(gameRoot);
         return File.Exists(path)
             ? JsonSerializer.Deserialize<UpdateManifest>(await File.ReadAllBytesAsync(path), JsonOptions)
             : null;
     }
+
+    private static string InstallRecordPath(string gameRoot) => Path.Combine(gameRoot, ".evderix-installed.json");
 
     private static bool InstallRecordDiffers(UpdateManifest? installed, UpdateManifest manifest) =>
         installed is null || installed.Version != manifest.Version ||

@@ -79,7 +79,7 @@ app.MapGet("/api/public/manifest", (HttpContext context) =>
 });
 
 app.MapGet("/api/public/files/{**path}", (string path) =>
-    File.Exists(Path.Combine(release, path)) ? Results.File(Path.Combine(release, path)) : Results.NotFound());
+    Path.Combine(release, path) is var file && File.Exists(file) ? Results.File(file) : Results.NotFound());
 
 app.Run();
 
