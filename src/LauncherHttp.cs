@@ -45,8 +45,7 @@ internal static class LauncherHttp
                         return false;
                     }
 
-                    var actual = Convert.FromHexString(
-                        Convert.ToHexString(SHA256.HashData(certificate.GetRawCertData())));
+                    var actual = SHA256.HashData(certificate.GetRawCertData());
                     var expected = Convert.FromHexString(TestServerCertificateSha256);
                     return CryptographicOperations.FixedTimeEquals(actual, expected);
                 }
