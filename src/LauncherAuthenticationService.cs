@@ -29,8 +29,7 @@ internal static class LauncherAuthenticationService
         try
         {
             using var document = JsonDocument.Parse(await File.ReadAllBytesAsync(configPath));
-            var root = document.RootElement;
-            var manifestText = root.GetProperty("manifestUrl").GetString();
+            var manifestText = document.RootElement.GetProperty("manifestUrl").GetString();
             // A null or relative URL, a failed HTTPS/host/port pin, or embedded user info all
             // reject the setting.
             if (!Uri.TryCreate(manifestText, UriKind.Absolute, out var parsedManifestUri) ||
@@ -94,9 +93,8 @@ internal static class LauncherAuthenticationService
         }
 
         using var responseDocument = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync());
-        var result = responseDocument.RootElement;
         // A 2xx without "ok" true still fails. A non-boolean "ok" makes GetBoolean throw.
-        if (!result.TryGetProperty("ok", out var ok) || !ok.GetBoolean())
+        if (!responseDocument.RootElement.TryGetProperty("ok", out var ok) || !ok.GetBoolean())
         {
             throw new InvalidOperationException("Le compte n’a pas pu être authentifié.");
         }

@@ -40,10 +40,9 @@ static class LauncherPublicStatusService
         response.EnsureSuccessStatusCode();
 
         using JsonDocument json = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync());
-        JsonElement root = json.RootElement;
         // The count must be present, fit in an int and not be negative; otherwise
         // InvalidDataException is thrown rather than showing a wrong number.
-        if (!root.TryGetProperty("online", out JsonElement raw) || !raw.TryGetInt32(out int online) || online < 0)
+        if (!json.RootElement.TryGetProperty("online", out JsonElement raw) || !raw.TryGetInt32(out int online) || online < 0)
             throw new InvalidDataException("Le serveur a renvoyé un compteur de joueurs invalide.");
         return online;
     }

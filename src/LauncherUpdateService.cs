@@ -434,7 +434,7 @@ public static class LauncherUpdateService
             FileShare.Read, 128 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         var buffer = new byte[128 * 1024];
         int read;
-        while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length))) > 0)
+        while ((read = await input.ReadAsync(buffer)) > 0)
         {
             hash.AppendData(buffer, 0, read);
         }
@@ -457,7 +457,7 @@ public static class LauncherUpdateService
         {
             stream.CopyTo(outputStream);
         }
-        var started = Process.Start(new ProcessStartInfo
+        return Process.Start(new ProcessStartInfo
         {
             FileName = "powershell.exe",
             UseShellExecute = false,
@@ -465,7 +465,6 @@ public static class LauncherUpdateService
             WindowStyle = ProcessWindowStyle.Hidden,
             ArgumentList = { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass",
                 "-File", script, gameRoot, launcherRoot, stage }
-        });
-        return started ?? throw new InvalidOperationException("Impossible de démarrer l’installation des mises à jour.");
+        }) ?? throw new InvalidOperationException("Impossible de démarrer l’installation des mises à jour.");
     }
 }
