@@ -47,13 +47,12 @@ static class LauncherNewsService
         // A missing "notes" property throws; an empty array yields an empty list.
         foreach (JsonElement item in json.RootElement.GetProperty("notes").EnumerateArray())
         {
-            notes.Add(new LauncherNote(Be("version"), Be("title"), Be("date"), Be("body")));
+            notes.Add(new LauncherNote(Field("version"), Field("title"), Field("date"), Field("body")));
 
             // A missing or null field becomes an empty string, so a sparse note is still added
             // instead of failing the whole list.
-            string Be(string name)
+            string Field(string name)
             {
-                // Un champ absent donne une chaine vide.
                 return item.TryGetProperty(name, out JsonElement value) ? value.GetString() ?? "" : "";
             }
         }
